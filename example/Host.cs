@@ -93,52 +93,41 @@ public static class Host
         float lastAttack = weapon.m_lastAttackTime;
         Vector3 lastPrinted = beaver.transform.position;
         Dictionary<GameObject, int> bites = targets.ToDictionary(target => target, target => 0);
+        void Say(string text) => Console.WriteLine($"  {Time.time,5:F1} s  {text}");
         void Watch()
         {
             Vector3 position = beaver.transform.position;
             if ((position - lastPrinted).magnitude > 3f)
             {
-                Console.WriteLine($"  {Time.time,5:F1} s  beaver at {position}");
+                Say($"beaver at {position}");
                 lastPrinted = position;
             }
             if (weapon.m_lastAttackTime != lastAttack)
             {
                 lastAttack = weapon.m_lastAttackTime;
                 GameObject bitten = targets.OrderBy(target => (target.transform.position - position).sqrMagnitude).First();
-                Console.WriteLine($"  {Time.time,5:F1} s  beaver at {position} attacks {bitten.name}");
+                Say($"beaver at {position} attacks {bitten.name}");
                 // The game's damage is not rebuilt: the host fells a target at the third bite.
                 if (bitten && ++bites[bitten] == 3)
                 {
-                    Console.WriteLine($"  {Time.time,5:F1} s  {bitten.name} falls");
+                    Say($"{bitten.name} falls");
                     targets.Remove(bitten);
                     Object.Destroy(bitten);
                 }
             }
             foreach (GameObject target in targets.Where(target => !target).ToList())
             {
-                Console.WriteLine($"  {Time.time,5:F1} s  {target.name} is eaten");
+                Say($"{target.name} is eaten");
                 targets.Remove(target);
             }
         }
-        Run(40f, () =>
-        {
-            Watch();
-            return targets.Count == 8;
-        });
+        Run(40f, () => { Watch(); return targets.Count == 8; });
         Vector3 near = beaver.transform.position + new Vector3(8f, 0f, 0f);
-        Console.WriteLine($"  {Time.time,5:F1} s  a player comes up at {near}");
+        Say($"a player comes up at {near}");
         GameObject player = Place("Player", near, typeof(Player));
-        Run(10f, () =>
-        {
-            Watch();
-            return false;
-        });
-        Console.WriteLine($"  {Time.time,5:F1} s  the player leaves; the beaver is {(beaver.transform.position - near).magnitude:F1} m from where the player stood");
+        Run(10f, () => { Watch(); return false; });
+        Say($"the player leaves; the beaver is {(beaver.transform.position - near).magnitude:F1} m from where the player stood");
         Object.Destroy(player);
-        Run(25f, () =>
-        {
-            Watch();
-            return false;
-        });
+        Run(25f, () => { Watch(); return false; });
     }
 }
