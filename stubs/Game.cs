@@ -132,6 +132,21 @@ public class ZNetScene : MonoBehaviour
     private void Awake() => instance = this;
 
     public GameObject GetPrefab(string name) => m_prefabs.Find(prefab => prefab.name == name);
+
+    /// <summary>
+    /// The network's record of the object is not rebuilt, so the object alone goes.
+    /// </summary>
+    public void Destroy(GameObject go) => Object.Destroy(go);
+}
+
+/// <summary>
+/// The network is not rebuilt: this peer owns each object unless the host hands it to another.
+/// </summary>
+public class ZNetView : MonoBehaviour
+{
+    public bool m_owned = true;
+
+    public bool IsOwner() => m_owned;
 }
 
 public class ObjectDB : MonoBehaviour

@@ -190,6 +190,14 @@ public class Tests : IDisposable
         float before = weapon.m_lastAttackTime;
         Host.Run(30f, () => weapon.m_lastAttackTime > before);
         Assert.True(weapon.m_lastAttackTime > before);
+        // A flight to a point that the beaver can't reach ends too.
+        Vector3 stuck = beaver.transform.position;
+        player = Place("Player", stuck.x - 6f, stuck.z, typeof(Player));
+        Host.Run(0.1f);
+        Object.Destroy(player);
+        before = weapon.m_lastAttackTime;
+        Host.Run(30f, () => { beaver.transform.position = stuck; return weapon.m_lastAttackTime > before; });
+        Assert.True(weapon.m_lastAttackTime > before);
     }
 
     [Fact]
@@ -229,14 +237,16 @@ public class Tests : IDisposable
     }
 
     [Fact]
-    public void ClientsAndOtherCreaturesKeepTheGamesAI()
+    public void OtherCreaturesAndPeersThatDontOwnTheBeaverKeepTheGamesAI()
     {
         MethodInfo prefix = typeof(BeaverAI_UpdateAI_Patch).GetMethod("Prefix", BindingFlags.NonPublic | BindingFlags.Static);
         Assert.True((bool)prefix.Invoke(null, new object[] { Boar(), 0.1f, false }));
         MonsterAI beaver = Beaver(0f, 0f);
         ZNet.instance.m_isServer = false;
-        bool onClient = (bool)prefix.Invoke(null, new object[] { beaver, 0.1f, false });
+        bool onOwningClient = (bool)prefix.Invoke(null, new object[] { beaver, 0.1f, false });
         ZNet.instance.m_isServer = true;
-        Assert.True(onClient);
+        Assert.False(onOwningClient);
+        beaver.GetComponent<ZNetView>().m_owned = false;
+        Assert.True((bool)prefix.Invoke(null, new object[] { beaver, 0.1f, false }));
     }
 }

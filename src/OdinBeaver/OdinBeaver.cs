@@ -157,6 +157,7 @@ namespace OdinBeaver
 
         public bool IsFleeing;
         public Vector3 FleeDestination;
+        public float FleeGiveUpTime;
         public bool ReachedFleeDestination;
         public float FleeWaitEndTime;
 
@@ -355,9 +356,9 @@ namespace OdinBeaver
             // only run for beaver instances we control
             if (__instance == null || !__instance.name.Contains("OP_Beaver"))
                 return true;
-            // Beaver AI is only run on the server; clients run the default AI, so their memory
-            // dictionary stays empty.
-            if (ZNet.instance == null || !ZNet.instance.IsServer())
+            // Beaver AI runs on the peer that owns the beaver, the server or a near player's
+            // client; other peers run the default AI, so their memory dictionary stays empty.
+            if (ZNet.instance == null || !__instance.GetComponent<ZNetView>().IsOwner())
                 return true;
 
             // Periodically clean dead entries from the memory dictionary
@@ -395,6 +396,7 @@ namespace OdinBeaver
                 dir = (Quaternion.Euler(0, angle, 0) * dir);
                 float dist = UnityEngine.Random.Range(30f, 40f);
                 mem.FleeDestination = __instance.transform.position + dir * dist;
+                mem.FleeGiveUpTime = Time.time + 20f;
                 // Any exception from the alert effect is swallowed so the flee logic still runs.
                 try { __instance.m_alertedEffects?.Create(__instance.transform.position, __instance.transform.rotation, null, 1f); } catch { }
             }
@@ -403,9 +405,9 @@ namespace OdinBeaver
                 if (!mem.ReachedFleeDestination)
                 {
                     float distToFlee = (__instance.transform.position - mem.FleeDestination).sqrMagnitude;
-                    // Counts as arrived within 3 metres; the squared distance is compared against
-                    // 9.
-                    if (distToFlee < 3f * 3f)
+                    // Counts as arrived within 3 metres, or after 20 seconds when the destination
+                    // can't be reached; the squared distance is compared against 9.
+                    if (distToFlee < 3f * 3f || Time.time > mem.FleeGiveUpTime)
                     {
                         mem.ReachedFleeDestination = true;
                         mem.FleeWaitEndTime = Time.time + UnityEngine.Random.Range(3f, 6f);
@@ -567,7 +569,7 @@ namespace OdinBeaver
                     if (isWood)
                     {
                         // The wood is destroyed whether or not an attack started this frame.
-                        UnityEngine.Object.Destroy(mem.Target.gameObject);
+                        ZNetScene.instance.Destroy(mem.Target.gameObject);
                         mem.Target = null;
                         mem.NextTargetTime = Time.time + 0.5f;
                     }
