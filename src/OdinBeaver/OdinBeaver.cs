@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace OdinBeaver
 {
-    [BepInPlugin("org.bepinex.plugins.odinbeaver", "OdinBeaver", "0.0.7")]
+    [BepInPlugin(ModGUID, ModName, ModVersion)]
     public class OdinBeaver : BaseUnityPlugin
     {
         public void Awake()
@@ -95,7 +95,7 @@ namespace OdinBeaver
                 StartCoroutine(BeaverTargetCache.CacheRoutine());
             }
 
-            Harmony harmony = new Harmony("org.bepinex.plugins.odinbeaver");
+            Harmony harmony = new Harmony(ModGUID);
             harmony.PatchAll(Assembly.GetExecutingAssembly());
         }
         
@@ -103,11 +103,11 @@ namespace OdinBeaver
         /// Client and server versions must both be 0.0.7 to connect, since the minimum and current
         /// versions are equal.
         /// </summary>
-        private static readonly ConfigSync configSync = new ConfigSync("OdinBeaver")
+        private static readonly ConfigSync configSync = new ConfigSync(ModName)
         {
-            DisplayName = "OdinBeaver",
-            CurrentVersion = "0.0.7",
-            MinimumRequiredVersion = "0.0.7"
+            DisplayName = ModName,
+            CurrentVersion = ModVersion,
+            MinimumRequiredVersion = ModVersion
         };
 
         public static OdinBeaver Instance { get; private set; } = null!;
