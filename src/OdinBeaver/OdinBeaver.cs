@@ -37,19 +37,19 @@ namespace OdinBeaver
             SearchRadius = Config.Bind<float>("Beaver", "SearchRadius", 20f, "Radius (meters) a beaver searches for trees/logs/stumps/wood.");
 
             //beaver tree attacks
-            Item item = new Item("opbeaver", "beaver_attack", "assets");
-            item.Configurable = Configurability.Disabled;
+            Item chompAttack = new Item("opbeaver", "beaver_attack", "assets");
+            chompAttack.Configurable = Configurability.Disabled;
             // The chop damage is set only when the prefab carries an ItemDrop; otherwise the
             // asset's own value stays.
-            ItemDrop component = item.Prefab.GetComponent<ItemDrop>();
-            if (component != null)
-                component.m_itemData.m_shared.m_damages.m_chop = BeaverChompDamage.Value;
+            ItemDrop chompDrop = chompAttack.Prefab.GetComponent<ItemDrop>();
+            if (chompDrop != null)
+                chompDrop.m_itemData.m_shared.m_damages.m_chop = BeaverChompDamage.Value;
             // register beaver bite
-            Item item2 = new Item("opbeaver", "beaver_biteattack", "assets");
-            item2.Configurable = Configurability.Disabled;
-            ItemDrop component2 = item2.Prefab.GetComponent<ItemDrop>();
-            if (component2 != null)
-                component2.m_itemData.m_shared.m_damages.m_chop = BeaverBiteDamage.Value;
+            Item biteAttack = new Item("opbeaver", "beaver_biteattack", "assets");
+            biteAttack.Configurable = Configurability.Disabled;
+            ItemDrop biteDrop = biteAttack.Prefab.GetComponent<ItemDrop>();
+            if (biteDrop != null)
+                biteDrop.m_itemData.m_shared.m_damages.m_chop = BeaverBiteDamage.Value;
 
             // Register beaver sound prefabs
             PrefabManager.RegisterPrefab("opbeaver", "sfx_beaver_alerted", "assets");
@@ -207,8 +207,8 @@ namespace OdinBeaver
                             CachedLogs.Add(l);
                     }
 
-                    var destructors = UnityEngine.Object.FindObjectsOfType<TreeBase>();
-                    foreach (var t in destructors)
+                    var trees = UnityEngine.Object.FindObjectsOfType<TreeBase>();
+                    foreach (var t in trees)
                     {
                         if (t == null) continue;
                         if (AllowedTrees.Any(n => (t.name ?? "").ToLower().Contains(n)))
