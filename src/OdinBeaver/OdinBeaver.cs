@@ -324,10 +324,10 @@ namespace OdinBeaver
         private static readonly string[] AllowedTrees = { "beech", "fir", "pine" };
         private static readonly string[] AllowedStumps = { "beech_stub", "firtree_stub", "pinetree_stub", "fir_tree_stub", "pine_tree_stub" };
 
-        private static readonly System.Collections.Generic.List<TreeLog> CachedLogs = new System.Collections.Generic.List<TreeLog>();
-        private static readonly System.Collections.Generic.List<TreeBase> CachedTrees = new System.Collections.Generic.List<TreeBase>();
-        private static readonly System.Collections.Generic.List<Destructible> CachedStumps = new System.Collections.Generic.List<Destructible>();
-        private static readonly System.Collections.Generic.List<ItemDrop> CachedWood = new System.Collections.Generic.List<ItemDrop>();
+        private static readonly List<TreeLog> CachedLogs = new List<TreeLog>();
+        private static readonly List<TreeBase> CachedTrees = new List<TreeBase>();
+        private static readonly List<Destructible> CachedStumps = new List<Destructible>();
+        private static readonly List<ItemDrop> CachedWood = new List<ItemDrop>();
 
         private static readonly object cacheLock = new object();
     }
@@ -393,7 +393,7 @@ namespace OdinBeaver
                 float angle = UnityEngine.Random.Range(-30f, 30f);
                 // Turns the away direction by up to 30 degrees either side, then goes 30 to 40
                 // metres, so repeated flights don't follow one straight line.
-                dir = (Quaternion.Euler(0, angle, 0) * dir);
+                dir = Quaternion.Euler(0, angle, 0) * dir;
                 float dist = UnityEngine.Random.Range(30f, 40f);
                 mem.FleeDestination = __instance.transform.position + dir * dist;
                 mem.FleeGiveUpTime = Time.time + 20f;
@@ -514,11 +514,9 @@ namespace OdinBeaver
                 {
                     try
                     {
-                        Component comp = mem.Target;
-                        // The second comparison uses Unity's overloaded == so a destroyed target
-                        // is skipped.
-                        if (comp != null && comp != (Component)null && comp.gameObject != null)
-                            mem.LastFailedTargetPos = comp.transform.position;
+                        // Unity's overloaded != skips a destroyed target.
+                        if (mem.Target != null && mem.Target.gameObject != null)
+                            mem.LastFailedTargetPos = mem.Target.transform.position;
                     }
                     catch
                     {
@@ -535,7 +533,7 @@ namespace OdinBeaver
                     // Flattened so the wander target stays level with the beaver; a purely
                     // vertical random direction still leads nowhere.
                     awayDir.y = 0;
-                    mem.WanderTarget = __instance.transform.position + awayDir.normalized * (UnityEngine.Random.Range(5f, 10f));
+                    mem.WanderTarget = __instance.transform.position + awayDir.normalized * UnityEngine.Random.Range(5f, 10f);
                     mem.WanderEndTime = Time.time + UnityEngine.Random.Range(5f, 10f);
                     mem.Wandering = true;
 
